@@ -5,7 +5,12 @@ namespace TelriLin.Windows;
 internal static class GamesSignerSecurity
 {
     private const uint TrustENoSignature = unchecked((uint)0x800B0100);
-    internal static void AuthorizeCaller()
+    internal static void AuthorizeCommonCaller() => AuthorizeCaller(false);
+    /// <summary>
+    /// strict is true for requests that hand control to code from outside the product: an
+    /// unsigned host and parent are then refused like any other trust failure.
+    /// </summary>
+    internal static void AuthorizeCaller(bool strict)
     {
         string host;
         try
@@ -87,7 +92,7 @@ internal static class GamesSignerSecurity
             var installedPairTrustBroken =
                 hostTrust == TrustENoSignature &&
                 installedParentTrust == TrustENoSignature;
-            if (!installedPairTrustBroken)
+            if (strict || !installedPairTrustBroken)
             {
                 throw new GamesSignerDiagnosticException(
                     $"GDS-HOST-TRUST-{hostTrust:X8}");

@@ -17,6 +17,11 @@ namespace TelriLin.Windows
 	internal sealed class GamesStartupException : IOException
 	{
 		internal GamesStartupReason Reason { get; }
+
+		internal GamesStartupException(GamesStartupReason reason, string message) : base(message)
+		{
+			Reason = reason;
+		}
 	}
 
 	/// <summary>

@@ -7,7 +7,7 @@ enum GamesStartupStage
 {
     ServiceFiles, CommonAgent, ServiceProcess, ServiceHandshake, ServiceHealth, ServiceReady,
     SourceSdkRequest, SourceSdkPoll, SourceSdkReceipt, ReleaseSmoke, ReleaseHealth,
-    ReleaseInstallationProof, WebView, WebViewRuntime
+    ReleaseInstallationProof, WebView, WebViewRuntime, Ready
 }
 
 enum GamesStartupReason
