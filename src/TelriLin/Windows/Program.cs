@@ -66,12 +66,9 @@ internal static class Program
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                RedirectStandardError = true
+                RedirectStandardError = true,
+                ArgumentList = { "--port", port.ToString(System.Globalization.CultureInfo.InvariantCulture), "--session", session }
             };
-            foreach (var argument in new[] { "--port", port.ToString(System.Globalization.CultureInfo.InvariantCulture), "--session", session })
-            {
-                start.ArgumentList.Add(argument);
-            }
             service = Process.Start(start) ?? throw new InvalidOperationException("The local service did not start.");
             _ = diagnostics.DrainAsync(service.StandardError);
             journal.ServiceStarted(service);

@@ -31,7 +31,6 @@ internal static class PrivateState
             await using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.Asynchronous))
             {
                 await stream.WriteAsync(bytes).ConfigureAwait(false);
-                await stream.FlushAsync().ConfigureAwait(false);
             }
             File.Move(temporary, path, overwrite: true);
         }
