@@ -10,6 +10,7 @@ internal static class Program
 {
     private const string LeagueEntry = "https://syrivio.games/league/";
     private static readonly TimeSpan ServiceWait = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan DrainWait = TimeSpan.FromSeconds(5);
 
     [STAThread]
     private static int Main(string[] arguments)
@@ -53,6 +54,7 @@ internal static class Program
         }
 
         Process? service = null;
+        Task? drain = null;
         try
         {
             stage(GamesStartupStage.ServiceFiles);
@@ -70,7 +72,7 @@ internal static class Program
                 ArgumentList = { "--port", port.ToString(System.Globalization.CultureInfo.InvariantCulture), "--session", session }
             };
             service = Process.Start(start) ?? throw new InvalidOperationException("The local service did not start.");
-            _ = diagnostics.DrainAsync(service.StandardError);
+            drain = diagnostics.DrainAsync(service.StandardError);
             journal.ServiceStarted(service);
 
             stage(GamesStartupStage.ServiceReady);
@@ -104,6 +106,9 @@ internal static class Program
         }
         catch (Exception error)
         {
+            // A service that exited may still be writing its reason; a process it started can hold
+            // the stream open, so the wait is bounded. WaitAny does not throw for a failed drain.
+            if (drain is not null && service is { HasExited: true }) Task.WaitAny([drain], DrainWait);
             var failure = diagnostics.Failure(error, service is { HasExited: true } ? service.ExitCode : null);
             journal.Failure(failure);
             if (GamesRestartRequest.CanRetryInitialFileAccess(attempt, failure.Code, error))
