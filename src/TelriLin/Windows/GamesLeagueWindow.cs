@@ -137,7 +137,8 @@ internal sealed class GamesLeagueWindow : Form
             exception is InvalidOperationException or
             IOException or
             UnauthorizedAccessException or
-            System.Runtime.InteropServices.COMException)
+            System.Runtime.InteropServices.COMException or
+            WebView2RuntimeNotFoundException)
         {
             if (IsDisposed)
             {
@@ -146,7 +147,9 @@ internal sealed class GamesLeagueWindow : Form
 
             MessageBox.Show(
                 this,
-                GamesNativeLocalization.Text("startup.webViewDetail", locale: _locale),
+                GamesNativeLocalization.Text(
+                    exception is WebView2RuntimeNotFoundException ? "startup.webViewRuntimeDetail" : "startup.webViewDetail",
+                    locale: _locale),
                 Text,
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Warning);

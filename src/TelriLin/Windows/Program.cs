@@ -96,7 +96,10 @@ internal static class Program
             using (var window = new GamesLeagueWindow(LeagueEntry, stateRoot, GamesNativeLocalization.CurrentLocale))
             {
                 window.Shown += (_, _) => stage(GamesStartupStage.Ready);
-                window.FormClosed += (_, _) => GamesWindowGeometry.Save(window, stateRoot, window.WindowState);
+                // The state the window last had on screen, so a minimized window keeps its maximized flag.
+                var visibleState = FormWindowState.Normal;
+                window.Resize += (_, _) => visibleState = window.WindowState == FormWindowState.Minimized ? visibleState : window.WindowState;
+                window.FormClosed += (_, _) => GamesWindowGeometry.Save(window, stateRoot, visibleState);
                 Application.Run(window);
             }
 
@@ -111,6 +114,8 @@ internal static class Program
             if (drain is not null && service is { HasExited: true }) Task.WaitAny([drain], DrainWait);
             var failure = diagnostics.Failure(error, service is { HasExited: true } ? service.ExitCode : null);
             journal.Failure(failure);
+            // A service still running after a failed start has nobody left to shut it down.
+            if (service is { HasExited: false }) service.Kill(entireProcessTree: true);
             if (GamesRestartRequest.CanRetryInitialFileAccess(attempt, failure.Code, error))
             {
                 using var current = Process.GetCurrentProcess();
