@@ -404,8 +404,8 @@ internal static partial class GamesDeviceKeyService {
         InstallationKey installationKey, string format) {
         ECParameters parameters;
         try {
-            using var products = new ECDsaCng(installationKey.Key);
-            parameters = products.ExportParameters(false);
+            using var ecdsa = new ECDsaCng(installationKey.Key);
+            parameters = ecdsa.ExportParameters(false);
         } catch (CryptographicException error) {
             throw new GamesSignerDiagnosticException("GDS-PUBLIC-EXPORT", error);
         }
@@ -442,8 +442,8 @@ internal static partial class GamesDeviceKeyService {
             string.Empty);
         byte[]? signature = null;
         try {
-            using var products = new ECDsaCng(installationKey.Key);
-            signature = products.SignData(
+            using var ecdsa = new ECDsaCng(installationKey.Key);
+            signature = ecdsa.SignData(
                 Encoding.ASCII.GetBytes(message),
                 HashAlgorithmName.SHA256,
                 DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
@@ -465,8 +465,8 @@ internal static partial class GamesDeviceKeyService {
     private static byte[] Sign(InstallationKey key, byte[] payload) {
         byte[] signature;
         try {
-            using var products = new ECDsaCng(key.Key);
-            signature = products.SignData(
+            using var ecdsa = new ECDsaCng(key.Key);
+            signature = ecdsa.SignData(
                 payload,
                 HashAlgorithmName.SHA256,
                 DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
@@ -538,7 +538,7 @@ internal static partial class GamesDeviceKeyService {
             if (payload.Length > 16_384 || !payload.AsSpan().StartsWith(prefix)) return false;
             Span<byte> body = payload.AsSpan(prefix.Length);
             // The body must be at least three bytes, start with '{' and end with a line feed.
-            if (body.Length < 3 || body[0] != (byte)'{' || body[^1] != 10) return false;
+            if (body.Length < 3 || body[0] != '{' || body[^1] != 10) return false;
             foreach (byte value in body) {
                 // Rejects NUL, CR, and any byte outside printable ASCII except line feed.
                 if (value is 0 or 13 || value != 10 && value is < 32 or > 126)
@@ -555,7 +555,7 @@ internal static partial class GamesDeviceKeyService {
             return false;
         }
         Span<byte> artifactBody = payload.AsSpan(prefixBytes.Length);
-        if (artifactBody.Length < 3 || artifactBody[0] != (byte)'{'
+        if (artifactBody.Length < 3 || artifactBody[0] != '{'
             || artifactBody[^1] != 10) {
             return false;
         }
@@ -662,8 +662,8 @@ internal static partial class GamesDeviceKeyService {
     private static string Fingerprint(InstallationKey installationKey) {
         ECParameters parameters;
         try {
-            using var products = new ECDsaCng(installationKey.Key);
-            parameters = products.ExportParameters(false);
+            using var ecdsa = new ECDsaCng(installationKey.Key);
+            parameters = ecdsa.ExportParameters(false);
         } catch (CryptographicException error) {
             throw new GamesSignerDiagnosticException("GDS-PUBLIC-EXPORT", error);
         }
