@@ -41,7 +41,7 @@ internal static class GamesWindowGeometry
             PrivateState.WriteAtomicAsync(
                     PathFor(root),
                     JsonSerializer.SerializeToUtf8Bytes(placement),
-                    preload: true).GetAwaiter().GetResult();
+                    createDirectory: true).GetAwaiter().GetResult();
         }
         catch (Exception exception) when (
             exception is System.IO.IOException or

@@ -15,12 +15,12 @@ internal static class PrivateState
 
     /// <summary>
     /// Writes the bytes to a temporary file beside path and moves it over path, so a reader sees
-    /// the old file or the new one and never a part. preload creates the folder first.
+    /// the old file or the new one and never a part. createDirectory creates the folder first.
     /// </summary>
-    internal static async Task WriteAtomicAsync(string path, byte[] bytes, bool preload, bool restricted = false)
+    internal static async Task WriteAtomicAsync(string path, byte[] bytes, bool createDirectory, bool restricted = false)
     {
         var directory = Path.GetDirectoryName(Path.GetFullPath(path))!;
-        if (preload)
+        if (createDirectory)
         {
             PrepareDirectory(directory, restricted);
         }
