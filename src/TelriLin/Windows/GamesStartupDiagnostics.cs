@@ -336,7 +336,7 @@ namespace TelriLin.Windows
 		internal const int MaximumRecords = 32;
 		private readonly string _root;
 		private readonly string _path;
-		private readonly string _mutex;
+		private readonly string _mutexName;
 		private readonly object _gate = new();
 		private readonly string _started = DateTimeOffset.UtcNow.ToString("O");
 		private readonly long _processStart;
@@ -366,7 +366,7 @@ namespace TelriLin.Windows
 			// The named mutex is derived from the full journal path, so every process writing to
 			// the same directory shares one lock. The hex hash is cut to MaximumRecords (32)
 			// characters, which means changing the record cap also renames the mutex.
-			_mutex = "SyriVio.Games.Startup." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(_root))))[..MaximumRecords];
+			_mutexName = "SyriVio.Games.Startup." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(_root))))[..MaximumRecords];
 			_attempt = attempt;
 			_restartParent = restartParent;
 			_isolated = isolated;
@@ -473,7 +473,7 @@ namespace TelriLin.Windows
 			Mutex? mutex = null;
 			try
 			{
-				mutex = new Mutex(false, _mutex);
+				mutex = new Mutex(false, _mutexName);
 				try { acquired = mutex.WaitOne(TimeSpan.FromMilliseconds(200)); }
 				catch (AbandonedMutexException) { acquired = true; }
 				if (!acquired) return false;
