@@ -10,7 +10,7 @@ internal static class CommonComputeProductBridge
 {
     internal static void AuthorizeCaller() => GamesSignerSecurity.AuthorizeCommonCaller();
 
-    internal static CommonComputeProductBridge.Identity Registration(string installationId)
+    internal static Identity Registration(string installationId)
         => GamesDeviceKeyService.CommonInstallationRegistration(installationId);
 
     internal static string SignAdmission(
