@@ -657,20 +657,7 @@ internal sealed record GamesRuntimeFailure(
                 "stage=claim" => "claim",
                 _ => null
             };
-            // This accepts the same error set as AdmissionError.
-            var error = errorField switch
-            {
-                "error=Invalid" => "Invalid",
-                "error=Storage" => "Storage",
-                "error=OwnerChanged" => "OwnerChanged",
-                "error=CapacityStale" => "CapacityStale",
-                "error=CapacityUnavailable" => "CapacityUnavailable",
-                "error=Conflict" => "Conflict",
-                "error=NotFound" => "NotFound",
-                "error=InvalidTransition" => "InvalidTransition",
-                "error=RecoveryRequired" => "RecoveryRequired",
-                _ => null
-            };
+            var error = AdmissionError(errorField);
             return resourceScope is null || stage is null || error is null
                 ? null
                 : new GamesRuntimeFailure(
