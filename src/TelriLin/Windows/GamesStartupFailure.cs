@@ -20,3 +20,5 @@ enum GamesStartupReason
     RecoveryExhausted, Cancelled, CommonSessionExpired, CommonSessionRejected, CommonTransportUnavailable,
     CommonResponseInvalid
 }
+
+internal sealed record GamesStartupFailure(string Code, string MessageKey, string Display, string Json);

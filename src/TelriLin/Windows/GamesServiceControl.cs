@@ -38,5 +38,3 @@ internal static class GamesServiceControl
         return response.StatusCode;
     }
 }
-
-internal sealed record GamesStartupFailure(string Code, string MessageKey, string Display, string Json);
